@@ -36,7 +36,7 @@ internal sealed class LauncherConfig
         {
             config.IniPath = localIni;
             File.WriteAllText(config.IniPath,
-                $"[Server]\nCount=1\nIP0={DefaultServerIp}\n\n[Version]\nFiles={DefaultClientVersion}\n\n[Patch]\nManifestUrl=http://{DefaultServerIp}:31085/patches/manifest.json\n\n[Launcher]\nGameExecutable=KnightOnLine.exe\n");
+                $"[Server]\nCount=1\nIP0={DefaultServerIp}\n\n[Version]\nFiles={DefaultClientVersion}\n\n[Patch]\nManifestUrl={DefaultManifestUrl}\n\n[Launcher]\nGameExecutable=KnightOnLine.exe\n");
         }
 
         config.ReadIni();
@@ -171,7 +171,7 @@ internal sealed class LauncherConfig
         }
 
         File.WriteAllText(IniPath,
-            $"[Server]\nCount=1\nIP0={DefaultServerIp}\n\n[Version]\nFiles={DefaultClientVersion}\n\n[Patch]\nManifestUrl=http://{DefaultServerIp}:31085/patches/manifest.json\n\n[Launcher]\nGameExecutable={GameExecutable}\n");
+            $"[Server]\nCount=1\nIP0={DefaultServerIp}\n\n[Version]\nFiles={DefaultClientVersion}\n\n[Patch]\nManifestUrl={DefaultManifestUrl}\n\n[Launcher]\nGameExecutable={GameExecutable}\n");
         ServerIp = DefaultServerIp;
         VersionManagerPort = DefaultVersionManagerPort;
         ClientVersion = DefaultClientVersion;
